@@ -191,7 +191,7 @@ namespace WFSLogX
                 if (string.IsNullOrEmpty(mCallbackArguments))
                     szCallbackArgs = string.Format("\"{0}\" \"{1}\"", pEvent.Name, pEvent.FullPath);
 
-                Process p = new Process()
+                using Process p = new Process()
                 {
                     StartInfo = 
                     {
